@@ -27,7 +27,7 @@ namespace Plugin.App.Workers
             INomenclatureService nomenclatureService,
             RemoteConfigurationService<EvoKitchenConfig> configurationService,
             ILogger logger
-        ) : base(nameof(PingWorker), TimeSpan.FromHours(12), false, logger)
+        ) : base(nameof(NomenclatureSendWorker), TimeSpan.FromHours(12), false, logger)
         {
             _config = configurationService.Get();
             _nomenclatureService = nomenclatureService;

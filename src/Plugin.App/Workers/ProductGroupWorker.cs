@@ -22,7 +22,7 @@ namespace Plugin.App.Workers
         private readonly ICredentials _credentials;
 
         public ProductGroupWorker(ILogger logger, IOperationService operationService, IProductGroupFinderService productGroupFinderService, ICredentials credentials)
-            : base(nameof(CookingWorker), TimeSpan.FromSeconds(12), false, logger)
+            : base(nameof(ProductGroupWorker), TimeSpan.FromSeconds(12), false, logger)
         {
             _operationService = operationService;
             _productGroupFinderService = productGroupFinderService;

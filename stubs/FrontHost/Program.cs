@@ -1,0 +1,21 @@
+// Stand-in for iikoFront: loads a terminal file, starts the plug-in, stops it on Enter and prints the orders.
+using System;
+using System.Linq;
+using Plugin.App;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
+
+var terminal = InMemoryTerminal.Load(args[0]);
+PluginContext.Operations = terminal;
+using (new EvoKitchenPlugin())
+{
+    Console.WriteLine("Press Enter to stop.");
+    Console.ReadLine();
+}
+
+foreach (var order in terminal.GetOrders(false, false))
+{
+    var delivery = order as IDeliveryOrder;
+    Console.WriteLine($"Order {order.Number}: revision {order.Revision}, confirmed {delivery?.ConfirmTime:T}, " +
+        $"printed {order.Items.Count(item => item.PrintTime != null)} of {order.Items.Count}");
+}
