@@ -38,7 +38,6 @@ namespace Clients.EvoKitchen
             }
         }
 
-        /// <summary>Posts the body as JSON to ApiUrl + path; true when the server took it.</summary>
         public bool Post(string path, object body)
         {
             try

@@ -1,4 +1,4 @@
-// Stand-in for iikoFront: loads a terminal file, starts the plug-in, stops it on Enter and prints the orders.
+// Stand-in for iikoFront: runs the plug-in over a terminal file until Enter, then prints the orders.
 using System;
 using System.Linq;
 using Plugin.App;
@@ -15,7 +15,6 @@ using (new EvoKitchenPlugin())
 
 foreach (var order in terminal.GetOrders(false, false))
 {
-    var delivery = order as IDeliveryOrder;
-    Console.WriteLine($"Order {order.Number}: revision {order.Revision}, confirmed {delivery?.ConfirmTime:T}, " +
+    Console.WriteLine($"Order {order.Number}: revision {order.Revision}, confirmed {(order as IDeliveryOrder)?.ConfirmTime:T}, " +
         $"printed {order.Items.Count(item => item.PrintTime != null)} of {order.Items.Count}");
 }

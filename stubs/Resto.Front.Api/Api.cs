@@ -166,23 +166,6 @@ namespace Resto.Front.Api.Data.Security
     }
 }
 
-namespace Resto.Front.Api.Data.Orders
-{
-    public interface IProductGroup
-    {
-        Guid Id { get; }
-        string Name { get; }
-        IProductGroup Parent { get; }
-    }
-
-    public interface IProduct
-    {
-        Guid Id { get; }
-        string Name { get; }
-        IProductGroup Parent { get; }
-    }
-}
-
 namespace Resto.Front.Api.Data.Brd
 {
     public enum DeliveryStatus { New, Waiting, OnWay, Delivered, Closed, Cancelled }
@@ -200,6 +183,20 @@ namespace Resto.Front.Api.Data.Organization
 
 namespace Resto.Front.Api.Data.Orders
 {
+    public interface IProductGroup
+    {
+        Guid Id { get; }
+        string Name { get; }
+        IProductGroup Parent { get; }
+    }
+
+    public interface IProduct
+    {
+        Guid Id { get; }
+        string Name { get; }
+        IProductGroup Parent { get; }
+    }
+
     public interface IOrderItem
     {
         IProduct Product { get; }

@@ -101,6 +101,14 @@ namespace Plugin.App.Tests
         }
 
         [Fact]
+        public void CookingWorker_LogsAFailedLookup()
+        {
+            Configure("SourcesForCooking", JArray.Parse("[null]"));
+            Start<CookingWorker>().Elapsed();
+            Assert.Contains("NullReferenceException", Output());
+        }
+
+        [Fact]
         public void ProductGroupWorker_ConfirmsOrdersInAllowedGroups_AndLogsOpenOnes()
         {
             Start<ProductGroupWorker>().Elapsed();

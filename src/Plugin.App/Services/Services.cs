@@ -38,7 +38,6 @@ namespace Plugin.App.Services
             return items.Any() && items.All(item => IsGroupAllowed(item.Product.Parent, allowed));
         }
 
-        // A group is allowed when it or one of its parents is named in the list.
         private static bool IsGroupAllowed(IProductGroup group, List<string> allowed) =>
             group != null && (allowed.Contains(group.Name, System.StringComparer.OrdinalIgnoreCase) || IsGroupAllowed(group.Parent, allowed));
     }

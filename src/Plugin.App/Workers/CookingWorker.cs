@@ -77,8 +77,9 @@ namespace Plugin.App.Workers
                 }
                 return orders.ToImmutableList();
             }
-            catch (Exception)
+            catch (Exception exception)
             {
+                Logger.WithoutSentry().Error(exception, exception.Message);
                 return ImmutableList<IDeliveryOrder>.Empty;
             }
         }
