@@ -56,7 +56,7 @@ namespace Plugin.App.Workers
                 var orders = _operationService.GetDeliveryOrders(false)
                     .Where(item =>
                         item.ResultSum > 0 &&
-                        (int)item.DeliveryStatus < (int)DeliveryStatus.Closed)
+                        item.DeliveryStatus < DeliveryStatus.Closed)
                     .Where(item => item.Items.Any(x => x.PrintTime == null))
                     .Where(item => _config.SourcesForCooking.Any(source => source.Equals(item.OriginName, StringComparison.OrdinalIgnoreCase)))
                     .Where(item =>
