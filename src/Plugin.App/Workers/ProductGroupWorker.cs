@@ -32,8 +32,8 @@ namespace Plugin.App.Workers
 
         public override void Elapsed()
         {
-            var NewOrders = _operationService.GetDeliveryOrders(false).Where(x => x.DeliveryStatus == DeliveryStatus.New).ToList();
-            foreach (var order in NewOrders)
+            var newOrders = _operationService.GetDeliveryOrders(false).Where(x => x.DeliveryStatus == DeliveryStatus.New).ToList();
+            foreach (var order in newOrders)
             {
                 if (_productGroupFinderService.IsOrderProductGroupsAllowed(order.Items))
                 {
