@@ -59,7 +59,6 @@ namespace Plugin.App.Workers
                 return;
             }
             
-            // 1
             if (_revision == 0)
             {
                 _revision = GetLatestRevision();
@@ -67,19 +66,15 @@ namespace Plugin.App.Workers
                 return;
             }
             
-            // 2
             var latestOrders = GetLatestOrders();
             
-            // 3
             AddStackedOrders(ref latestOrders);
             
-            // 4
             if (!latestOrders.Any())
             {
                 return;
             }
             
-            // 5
             foreach (var order in latestOrders)
             {
                 if (!(order is IDeliveryOrder deliveryOrder))
@@ -93,7 +88,6 @@ namespace Plugin.App.Workers
                 }
             }
 
-            // 6
             if (_stackedOrders.Any())
             {
                 Logger.Information("[{WorkerName}] Заказы {Orders} не были отправлены, т.к. для них еще не было установлено корректное duration из externalData заказа.", nameof(OrderSendWorker), _stackedOrders.Select(x => $"{x.Number}:{x.Id}"));
@@ -105,7 +99,6 @@ namespace Plugin.App.Workers
                 }
             }
 
-            // 7
             if (Plugin.Sdk.Wpf.PluginContext.Container.Resolve<IOrderService>().TrySendOrders(latestOrders))
             {
                 _revision = GetLatestRevision(latestOrders);
